@@ -16,9 +16,10 @@ namespace KNmLinoeWCF
 {
     /// <summary>
     /// One instance per session. ProgramLogin signs the session in; every other operation but
-    /// BuscarFechaServidor needs that. Providers are the database's tables.
+    /// BuscarFechaServidor needs that. Providers are the database's tables. Mono's WCF sends the
+    /// text of a thrown FaultException only with IncludeExceptionDetailInFaults.
     /// </summary>
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, IncludeExceptionDetailInFaults = true)]
     public class ServidorKNmLinoe : IKNmLinoeWCF
     {
         private static readonly object g_bloqueo = new object();
@@ -49,7 +50,7 @@ namespace KNmLinoeWCF
                 {
                     g_conexion = new SqliteConnection("Data Source=:memory:");
                     g_conexion.Open();
-                    string pStRuta = Path.Combine(Path.GetDirectoryName(typeof(ServidorKNmLinoe).Assembly.Location), "datos.sql");
+                    string pStRuta = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "datos.sql");
                     Ejecutar(File.ReadAllText(pStRuta), new object[0], cmd => cmd.ExecuteNonQuery());
                 }
             }
