@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using KNmLinoeWCF;
@@ -12,14 +11,6 @@ namespace KNmLinoeBD.Tests
     public class ReglasTests
     {
         private const string Inactividad = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
-
-        private static object Registros(KNmLinoe linoe, string ProviderName)
-        {
-            int RecsOut;
-            object Params = DBNull.Value;
-            object OwnerData = null;
-            return linoe.AS_GetRecords(ProviderName, -1, out RecsOut, 0, null, ref Params, ref OwnerData);
-        }
 
         private static ServiceHost Reiniciar(ServiceHost host, string pStPuerto)
         {
@@ -37,7 +28,7 @@ namespace KNmLinoeBD.Tests
             }
             using (KNmLinoe linoe = Servidor.Conectar())
             {
-                Assert.Equal("Proveedor desconocido: T_NINGUNA", Assert.Throws<COMException>(() => Registros(linoe, "T_NINGUNA")).Message);
+                Assert.Equal("Proveedor desconocido: T_NINGUNA", Assert.Throws<COMException>(() => Servidor.Registros(linoe, "T_NINGUNA")).Message);
                 object Params = null;
                 object OwnerData = null;
                 Assert.Contains("T_NINGUNA", Assert.Throws<COMException>(() => linoe.AS_Execute("USUARIOS", "DELETE FROM T_NINGUNA", ref Params, ref OwnerData)).Message);
@@ -68,7 +59,7 @@ namespace KNmLinoeBD.Tests
             Assert.Throws<COMException>(() => execute.AS_Execute("RMT", "DELETE FROM RMT WHERE 0", ref Params, ref OwnerData));
 
             host = Reiniciar(host, pStPuerto);
-            Assert.Contains("ADMIN", (string)Registros(linoe, "USUARIOS"));
+            Assert.Contains("ADMIN", (string)Servidor.Registros(linoe, "USUARIOS"));
             host.Abort();
         }
 
@@ -85,7 +76,7 @@ namespace KNmLinoeBD.Tests
             Servidor.Sql(linoe, "UPDATE USUARIOS SET CLA_USUA = 'nueva' WHERE COD_USUA = 'RECONEXION'");
             host = Reiniciar(host, pStPuerto);
 
-            Assert.Equal("Usuario o clave no valida", Assert.Throws<COMException>(() => Registros(linoe, "USUARIOS")).Message);
+            Assert.Equal("Usuario o clave no valida", Assert.Throws<COMException>(() => Servidor.Registros(linoe, "USUARIOS")).Message);
             host.Abort();
         }
     }

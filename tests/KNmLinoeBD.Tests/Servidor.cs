@@ -57,5 +57,16 @@ namespace KNmLinoeBD.Tests
             Assert.True(linoe.EjecutarSQL(pDataIN, out pDataOUT, out pStError) >= 0, pStError);
             return (object[])pDataOUT;
         }
+
+        /// <summary>
+        /// All the provider's records through AS_GetRecords, called as COM clients call it.
+        /// </summary>
+        public static object Registros(KNmLinoe linoe, string ProviderName)
+        {
+            int RecsOut;
+            object Params = DBNull.Value;
+            object OwnerData = null;
+            return linoe.AS_GetRecords(ProviderName, -1, out RecsOut, 0, null, ref Params, ref OwnerData);
+        }
     }
 }

@@ -80,10 +80,9 @@ namespace KNmLinoeBD.Tests
                 Servidor.Sql(linoe, "CREATE TABLE T_ORIGEN (ID INTEGER PRIMARY KEY, NOMBRE TEXT)");
                 Servidor.Sql(linoe, "CREATE TABLE T_DESTINO (ID INTEGER PRIMARY KEY, NOMBRE TEXT)");
                 Servidor.Sql(linoe, "INSERT INTO T_ORIGEN VALUES (1, 'uno'), (2, 'dos')");
-                int RecsOut, ErrorCount;
-                object Params = DBNull.Value;
+                int ErrorCount;
                 object OwnerData = null;
-                object Delta = linoe.AS_GetRecords("T_ORIGEN", -1, out RecsOut, 0, null, ref Params, ref OwnerData);
+                object Delta = Servidor.Registros(linoe, "T_ORIGEN");
 
                 Assert.Equal(DBNull.Value, linoe.AS_ApplyUpdates("T_DESTINO", Delta, -1, out ErrorCount, ref OwnerData));
                 Assert.Equal(0, ErrorCount);
