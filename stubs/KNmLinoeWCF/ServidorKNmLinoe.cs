@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using Mono.Data.Sqlite;
@@ -58,7 +59,38 @@ namespace KNmLinoeWCF
             host.AddServiceEndpoint(typeof(IKNmLinoeWCF), new NetTcpBinding(SecurityMode.None),
                 "net.tcp://127.0.0.1:" + pStPuerto + "/IKNmLinoeWCF");
             host.Open();
+            SinListaDeCanales(host);
             return host;
+        }
+
+        /// <summary>
+        /// Mono's net.tcp listener walks the list of channels it accepted, without a lock, for
+        /// each new connection; a session that closes during that walk makes it drop the new
+        /// connection, whose client then waits for ever. The listener gets a list that keeps none.
+        /// </summary>
+        private static void SinListaDeCanales(ServiceHost host)
+        {
+            object escucha = host.ChannelDispatchers[0].Listener;
+            FieldInfo interna = escucha.GetType().GetField("inner_listener", BindingFlags.NonPublic | BindingFlags.Instance);
+            if (interna != null)
+            {
+                escucha = interna.GetValue(escucha);
+            }
+            FieldInfo canales = escucha.GetType().GetField("accepted_channels", BindingFlags.NonPublic | BindingFlags.Instance);
+            if (canales != null)
+            {
+                canales.SetValue(escucha, Activator.CreateInstance(typeof(ListaVacia<>).MakeGenericType(canales.FieldType.GetGenericArguments())));
+            }
+        }
+
+        /// <summary>
+        /// A synchronized list that keeps nothing that is added to it.
+        /// </summary>
+        private class ListaVacia<T> : SynchronizedCollection<T>
+        {
+            protected override void InsertItem(int index, T item)
+            {
+            }
         }
 
         /// <summary>

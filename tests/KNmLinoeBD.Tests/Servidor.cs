@@ -5,6 +5,10 @@ using KNmLinoeBD;
 using KNmLinoeWCF;
 using Xunit;
 
+// Mono's WCF service keeps its sessions in a dictionary without a lock, so sessions that open at
+// the same time on one host can lose a request. The tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace KNmLinoeBD.Tests
 {
     /// <summary>
