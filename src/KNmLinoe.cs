@@ -128,20 +128,12 @@ namespace KNmLinoeBD
                     return result;
                 }
             }
-            catch (System.TimeoutException)
+            catch (System.TimeoutException ex)
             {
-                // Unlike the other AS_ methods, AS_ApplyUpdates also reconnects and retries after
-                // a timeout.
+                // After a timeout the server may already have applied Delta, so it is not sent
+                // again: the channel is rebuilt and the inactivity message is reported.
                 InicializaServer();
-                object result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (result == null)
-                {
-                    return System.DBNull.Value;
-                }
-                else
-                {
-                    return result;
-                }
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {

@@ -1,7 +1,11 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
+using System.Threading;
+using KNmLinoeWCF;
 using Xunit;
 
 namespace KNmLinoeBD.Tests
@@ -91,6 +95,18 @@ namespace KNmLinoeBD.Tests
                 object result = linoe.AS_ApplyUpdates("T_DESTINO", Delta, 0, out ErrorCount, ref OwnerData);
                 Assert.Equal(1, ErrorCount);
                 Assert.Contains("constraint", (string)result);
+
+                // The server is held busy past the call's timeout, then applies the delta: it must
+                // not be sent a second time.
+                Servidor.Sql(linoe, "CREATE TABLE T_LENTO (ID INTEGER, NOMBRE TEXT)");
+                ((IContextChannel)typeof(KNmLinoe).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(linoe)).OperationTimeout = TimeSpan.FromSeconds(1);
+                object bloqueo = typeof(ServidorKNmLinoe).GetField("g_bloqueo", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                ManualResetEvent ocupado = new ManualResetEvent(false);
+                new Thread(() => { lock (bloqueo) { ocupado.Set(); Thread.Sleep(3000); } }).Start();
+                ocupado.WaitOne();
+                Assert.StartsWith("System.TimeoutException", Assert.Throws<COMException>(() => linoe.AS_ApplyUpdates("T_LENTO", Delta, -1, out ErrorCount, ref OwnerData)).Message);
+                Thread.Sleep(1000);
+                Assert.Equal(new object[] { 2L }, Servidor.Sql(linoe, "SELECT COUNT(*) FROM T_LENTO"));
             }
         }
 
