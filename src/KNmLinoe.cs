@@ -79,8 +79,12 @@ namespace KNmLinoeBD
             g_valueA = valueA;
             g_valueB = valueB;
 
-            // Replaces the channel without closing the old one. The endpoint values are saved
+            // The old channel is aborted before it is replaced. The endpoint values are saved
             // first so InicializaServer can rebuild this same channel later.
+            if (com != null)
+            {
+                ((System.ServiceModel.Channels.IChannel)(com)).Abort();
+            }
             com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmLinoeWCF>(valueA, valueB).Channel ;
         }
 
