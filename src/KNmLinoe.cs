@@ -21,7 +21,7 @@ namespace KNmLinoeBD
     [Guid("89E473BF-5F3A-4C01-8A34-837DB971CBE2"), ComVisible(true)]
     public interface IKNmLinoe
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string pStServidor, string pStPuerto);
         Int32 ProgramLogin(object p_data_in, out object p_data_out, out String p_txtError);
         Int32 Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();
@@ -50,8 +50,8 @@ namespace KNmLinoeBD
         private object g_data_in = null;
         private object g_data_out = null;
         private string g_Txterror = null;
-        private string g_valueA = null;
-        private string g_valueB = null;
+        private string g_servidor = null;
+        private string g_puerto = null;
 
         public KNmLinoe()
         {
@@ -60,10 +60,10 @@ namespace KNmLinoeBD
 
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
             // Reconnect path: rebuilds the channel from the saved endpoint values, then replays
             // the last ProgramLogin input. Set_Appserver and ProgramLogin must have run once
-            // before, or g_valueA, g_valueB and g_data_in are still null.
+            // before, or g_servidor, g_puerto and g_data_in are still null.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 // A return of 1 from ProgramLogin is treated as a failed sign-in, so the retry is
@@ -74,10 +74,10 @@ namespace KNmLinoeBD
         }
 
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string pStServidor, string pStPuerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = pStServidor;
+            g_puerto = pStPuerto;
 
             // The old channel is aborted before it is replaced. The endpoint values are saved
             // first so InicializaServer can rebuild this same channel later.
@@ -85,7 +85,7 @@ namespace KNmLinoeBD
             {
                 ((System.ServiceModel.Channels.IChannel)(com)).Abort();
             }
-            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmLinoeWCF>(valueA, valueB).Channel ;
+            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmLinoeWCF>(pStServidor, pStPuerto).Channel;
         }
 
         /// <summary>
