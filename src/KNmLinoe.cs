@@ -83,7 +83,7 @@ namespace KNmLinoeBD
             // first so InicializaServer can rebuild this same channel later.
             if (com != null)
             {
-                ((System.ServiceModel.Channels.IChannel)(com)).Abort();
+                ((System.ServiceModel.Channels.IChannel)com).Abort();
             }
             com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmLinoeWCF>(pStServidor, pStPuerto).Channel;
         }
@@ -159,7 +159,7 @@ namespace KNmLinoeBD
             object[] Param;
             if (Params is object[] && !(Params is System.DBNull))
             {
-                Param = ((object[])Params);
+                Param = (object[])Params;
             }
             else
             {
@@ -209,7 +209,7 @@ namespace KNmLinoeBD
             // Any value that is not DBNull must already be an object[]. Anything else throws
             // InvalidCastException before the try block, so it is not turned into a COMException.
             if (!(Data is System.DBNull))
-                Param = ((object[])Data);
+                Param = (object[])Data;
             else
             {
                 // A DBNull request is sent as a one-element array holding the empty string, never
@@ -564,8 +564,7 @@ namespace KNmLinoeBD
             {
                 object[] pArrDatos= (object[])pDataIN;
 
-                Int32 result = com.GenerarRMT(pArrDatos);
-                return result;
+                return com.GenerarRMT(pArrDatos);
             }
 
             catch (System.ServiceModel.FaultException ex)
@@ -620,13 +619,13 @@ namespace KNmLinoeBD
             {
                 // A faulted channel must be aborted, because calling Close on it throws. Every
                 // other state is closed normally.
-                if (((System.ServiceModel.Channels.IChannel)(com)).State == System.ServiceModel.CommunicationState.Faulted)
+                if (((System.ServiceModel.Channels.IChannel)com).State == System.ServiceModel.CommunicationState.Faulted)
                 {
-                    ((System.ServiceModel.Channels.IChannel)(com)).Abort();
+                    ((System.ServiceModel.Channels.IChannel)com).Abort();
                 }
                 else
                 {
-                    ((System.ServiceModel.ICommunicationObject)((System.ServiceModel.Channels.IChannel)(com))).Close();
+                    ((System.ServiceModel.Channels.IChannel)com).Close();
                 }
                 
             }
